@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace WiDIWPF
+{
+    /// <summary>
+    /// Main application class
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

@@ -3,6 +3,7 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Input;
+using InputDevice = Sanford.Multimedia.Midi.InputDevice;
 
 namespace WiDIWPF
 {

@@ -1,6 +1,7 @@
 using Sanford.Multimedia.Midi;
 using System.Windows;
 using System.Windows.Input;
+using InputDevice = Sanford.Multimedia.Midi.InputDevice;
 
 namespace WiDIWPF
 {

@@ -42,7 +42,7 @@ namespace Sanford.Multimedia.Midi
         /// <returns>The message bytes</returns>
         public byte[] GetBytes()
         {
-            return (byte[])this.bytes.Clone();
+            return this.bytes;
         }
     }
 

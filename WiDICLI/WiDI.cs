@@ -103,7 +103,15 @@ namespace WiDICLI
                 while (true)
                 {
                     IPEndPoint sender = null;
-                    byte[] datagram = this.client.Receive(ref sender);
+                    byte[] datagram;
+                    try
+                    {
+                        datagram = this.client.Receive(ref sender);
+                    }
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+                    {
+                        continue;
+                    }
                     if (!sender.Equals(this.device))
                     {
                         this.device = sender;

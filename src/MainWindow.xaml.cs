@@ -80,13 +80,16 @@ namespace WiDIWPF
             {
                 this.outputDevice.Reset();
                 this.outputDevice.Close();
+                this.outputDevice = null;
             }
             if (this.inputDevice != null)
             {
                 this.inputDevice.StopRecording();
                 this.inputDevice.Reset();
                 this.inputDevice.Close();
+                this.inputDevice = null;
             }
+            this.midiDevicesOpen = false;
 
             try
             {

@@ -53,7 +53,13 @@ namespace WiDIDevice
             IPEndPoint sender = null;
             while (true)
             {
-                Console.WriteLine(string.Join(" ", client.Receive(ref sender)));
+                try
+                {
+                    Console.WriteLine(string.Join(" ", client.Receive(ref sender)));
+                }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                }
             }
         }
     }

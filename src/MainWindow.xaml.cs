@@ -120,7 +120,7 @@ namespace WiDIWPF
         /// <param name="e">Channel message event arguments</param>
         public void MidiMessageReceived(object sender, ChannelMessageEventArgs e)
         {
-            this.widi.ProcessMidiMsg((int)e.Message.GetBytes()[0], (int)e.Message.GetBytes()[1], (int)e.Message.GetBytes()[2]);
+            this.widi.ProcessMidiMsg(e.Message.GetBytes()[0], e.Message.GetBytes()[1], e.Message.GetBytes()[2]);
         }
 
         /// <summary>
